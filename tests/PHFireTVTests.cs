@@ -32,11 +32,13 @@ namespace tests
 		private string[] Log(int iLines)
 		{
 			string sLog = sDir + "/log";
-			for (int i = 0; i < 50 && (!File.Exists(sLog) || File.ReadAllLines(sLog).Length < iLines); i++)
+			string[] lines = new string[0];
+			for (int i = 0; i < 50 && lines.Length < iLines; i++)
 			{
 				Thread.Sleep(100);
+				lines = File.Exists(sLog) ? File.ReadAllLines(sLog) : lines;
 			}
-			return File.Exists(sLog) ? File.ReadAllLines(sLog) : new string[0];
+			return lines;
 		}
 
 		[Fact]
