@@ -86,6 +86,7 @@ namespace PH_FireTV
 			process.StartInfo.UseShellExecute = false;
 			process.StartInfo.CreateNoWindow = true;
 			process.Start();
+			process.BeginOutputReadLine();
 
 			sw = process.StandardInput;
 			System.Threading.Thread.Sleep(200);
@@ -270,7 +271,15 @@ namespace PH_FireTV
 						}
 						else if (tmp >= 40 && tmp <= 41) // ( )
 						{
-							tmp += 31;
+							tmp += 122;
+						}
+						else if (tmp == 91) // [
+						{
+							tmp = 71;
+						}
+						else if (tmp == 93) // ]
+						{
+							tmp = 72;
 						}
 						else if (tmp == 42) // *
 						{

@@ -84,7 +84,9 @@ namespace tests
 		{
 			Enable("no");
 			Assert.Equal("SUCCESS", Command("raw", "adb devices"));
-			Assert.Equal("devices", Log(3)[2]);
+			Assert.Equal("SUCCESS", Command("raw", "seq 20000"));
+			Assert.Equal("SUCCESS", Command("up"));
+			Assert.Equal(new[] { "devices", "shell input keyevent 19" }, Log(4)[2..]);
 		}
 
 		[Fact]
