@@ -260,7 +260,7 @@ namespace PH_FireTV
 					sData2 = sData2.ToLower();
 					for (int i = 0; i < sData2.Length; i++)
 					{
-						int tmp = Convert.ToInt32(sData2.Substring(i, 1)[0]);
+						int tmp = sData2[i];
 						if (tmp >= 97 && tmp <= 122) //a-z
 						{
 							tmp -= 68;
